@@ -186,15 +186,7 @@ class YouTubePlaylistParser : ParserBase
         image = null;
         List<PlaylistVideo> playlistVideos = new List<PlaylistVideo>();
 
-        // Lazy match up to the first "};", so a "};" inside a string can truncate the JSON.
-        var matchTry = Regex.Match(parseConfig.PageContent, @"window\[""ytInitialData""\]\s*=\s*(?<json>\{.*?\});");
-        if(!matchTry.Success)
-        {
-            matchTry = Regex.Match(parseConfig.PageContent, @"ytInitialData\s*=\s*(?<json>\{.*?\});");
-        }
-        // An unmatched page gives an empty string, which deserializes to null and yields an empty
-        // list.
-        var obj = JsonConvert.DeserializeObject(matchTry.Groups["json"].Value) as JContainer;
+        var obj = RetrieveJsonFromVideoPage(parseConfig.PageContent) as JContainer;
 
         if (obj!=null && obj["contents"] != null && obj["contents"]["twoColumnWatchNextResults"] != null && obj["contents"]["twoColumnWatchNextResults"]["playlist"] != null && obj["contents"]["twoColumnWatchNextResults"]["playlist"]["playlist"] != null)
         {
@@ -235,6 +227,21 @@ class YouTubePlaylistParser : ParserBase
         }
 
         return playlistVideos;
+    }
+
+    /// <summary>
+    /// The page's ytInitialData object; null when the page holds none.
+    /// </summary>
+    public static JToken RetrieveJsonFromVideoPage(string pageContent)
+    {
+        // Lazy match up to the first "};", so a "};" inside a string can truncate the JSON.
+        var matchTry = Regex.Match(pageContent, @"window\[""ytInitialData""\]\s*=\s*(?<json>\{.*?\});");
+        if(!matchTry.Success)
+        {
+            matchTry = Regex.Match(pageContent, @"ytInitialData\s*=\s*(?<json>\{.*?\});");
+        }
+        // An unmatched page gives an empty string, which deserializes to null.
+        return JsonConvert.DeserializeObject(matchTry.Groups["json"].Value) as JToken;
     }
 
     public static PlaylistVideo ParsePlaylistVideo(int counter, JContainer videoInfo,out string id)

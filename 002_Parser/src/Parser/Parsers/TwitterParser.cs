@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
-using Utils = Parser.Parsers.Base.Utils;
+using Utils = Parser.Utils;
 
 namespace Parser.Parsers
 {

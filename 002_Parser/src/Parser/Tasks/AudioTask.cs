@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Threading;
 using System.Xml;
 using Parser.Parsers.Base;
 using Parser.Tasks.Config;
-using Parser.Threading;
-using Parser.Utils;
-using Parsing.Functions;
 
 namespace Parser.Tasks
 {

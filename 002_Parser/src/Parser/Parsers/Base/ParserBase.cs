@@ -99,14 +99,13 @@ namespace Parser.Parsers.Base
             Encoding encode = GetEncoding();
             var reader = new StreamReader(s, encode);
             string result = reader.ReadToEnd();
-            // The body is fully read before closing; the headers and ResponseUri are still read
-            // after Close.
-            resp.Close();
+            // The body, the headers and ResponseUri are all read before Close, which disposes them.
 
             if (req.RequestUri.ToString().Contains("mobile.twitter"))
                 result = result + "Cookies=" + resp.Headers["Set-Cookie"];
             // Reports the final URL after any redirects, which can differ from the one requested.
             actualUrls = resp.ResponseUri.ToString();
+            resp.Close();
             return result;
         }
 

@@ -271,7 +271,7 @@ namespace Parser.Parsers.YouTubeParser
             {
                 // When the page has no clientVersion, no request is made and the JSON embedded in
                 // the page itself is used instead.
-                apiResult = YoutubePlaylistParser.RetrieveJsonFromVideoPage(pageContent);                
+                apiResult = YouTubePlaylistParser.RetrieveJsonFromVideoPage(pageContent);                
             }
 
             // The first tab that has content is taken as the videos tab.
