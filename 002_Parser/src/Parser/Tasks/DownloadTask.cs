@@ -79,10 +79,7 @@ namespace Parser.Tasks
 
         protected override void Run()
         {
-            SetProgress(0, ProgressState.Downloading);
-            var parseConfig = new ParseConfig(Url, m_Config, 0);
-            parseConfig.Referrer = Referrer;
-            ParseResult = m_Parser.ParseUrl(parseConfig);
+            Parse();
 
             if (ParseResult.Result == AuthenticationNeededReason.PrivateNeeded)
             {

@@ -27,10 +27,7 @@ namespace Parser.Tasks
 
         protected override void Run()
         {
-            SetProgress(0, ProgressState.Downloading);
-            var parseConfig = new ParseConfig(Url, m_Config, 0);
-            parseConfig.Referrer = Referrer;
-            ParseResult = m_Parser.ParseUrl(parseConfig);
+            Parse();
             var playlist = ParseResult as PlaylistParserResult;
             List<PlaylistVideo> videos = playlist != null && playlist.Videos != null ? playlist.Videos : new List<PlaylistVideo>();
             if (videos.Count == 0)

@@ -131,6 +131,17 @@ namespace Parser.Tasks
                 Failed(this, new TaskErrorEventArgs(error, errorCount, genralCount));
         }
 
+        /// <summary>
+        /// Starts the run: parses the Url, passing the Referrer on, into ParseResult.
+        /// </summary>
+        protected void Parse()
+        {
+            SetProgress(0, ProgressState.Downloading);
+            var parseConfig = new ParseConfig(Url, m_Config, 0);
+            parseConfig.Referrer = Referrer;
+            ParseResult = m_Parser.ParseUrl(parseConfig);
+        }
+
         protected abstract void Run();
 
         /// <summary>
