@@ -36,6 +36,7 @@ namespace Parser.Tests
             Assert.Equal("https://pbs.twimg.com/media/Sunset.png", Assert.Single(photo.VideoLinks).Url.Single());
             Assert.Equal("png", photo.VideoLinks[0].FormatInfo.Format);
             Assert.Equal("Sunset", photo.Title);
+            Assert.Equal(MediaType.Photo, photo.MediaType);
 
             var locked = Parse<VideoParseResult>("https://twitter.com/jane/status/1234567890", TestEnvironment.Page("twitter_protected.html"));
             Assert.Equal(AuthenticationNeededReason.PrivateNeeded, locked.Result);

@@ -83,25 +83,6 @@ namespace Parser.Tests
         }
 
         [Fact]
-        public void Mp3Cover_OnlyOutsideTheLimitedEdition()
-        {
-            m_Server.Serve("/media/tone.m4a", TestEnvironment.Media("m4a", "-f lavfi -i sine=d=1 -c:a aac"));
-            m_Server.Serve("/media/cover.jpg", TestEnvironment.Media("jpg", "-f lavfi -i color=red:s=32x32 -frames:v 1"));
-            string url = YouTubePage("cover1", "{\"streamingData\":{\"adaptiveFormats\":[{\"url\":\"" + m_Server.Url + "/media/tone.m4a\",\"mimeType\":\"audio/mp4\",\"bitrate\":128000}]},"
-                + "\"videoDetails\":{\"title\":\"Covered\",\"lengthSeconds\":\"1\",\"thumbnail\":{\"thumbnails\":[{\"url\":\"" + m_Server.Url + "/media/cover.jpg\"}]}}}");
-            ConfigurationManager.Instance.AttachImageToMp3 = true;
-
-            TaskWatch limited = TaskWatch.Add(m_Manager, url, new AudioTaskConfig("mp3", m_Dir, AudioQuality.Q128)).Wait();
-            Assert.Equal("audio", TestEnvironment.Probe(limited.Task.ResultFilePath, "stream=codec_type"));
-            Assert.DoesNotContain("/media/cover.jpg", m_Server.Requested);
-
-            GlobalConfiguration.Instance.Limited = false;
-            TaskWatch full = TaskWatch.Add(m_Manager, url, new AudioTaskConfig("mp3", m_Dir, AudioQuality.Q128)).Wait();
-            Assert.Equal("audio\nvideo", TestEnvironment.Probe(full.Task.ResultFilePath, "stream=codec_type"));
-            Assert.Equal(new[] { "Covered.mp3" }, Directory.GetFiles(m_Dir).Select(Path.GetFileName));
-        }
-
-        [Fact]
         public void VideoTask_KeepsOrConvertsByFormat()
         {
             byte[] mp4 = new byte[] { 5, 6, 7, 8 };

@@ -79,11 +79,9 @@ namespace Parser.Tests
             settings.ConvertQueueSize = int.MaxValue;
             settings.SpeedLimit = SpeedLimit.NoLimit;
             settings.NeverConvertVideo = false;
-            settings.AttachImageToMp3 = false;
             settings.LiveVideoMode = LiveVideoMode.DownloadFinished;
             settings.UseProxy = false;
             settings.UseDefaultProxy = false;
-            GlobalConfiguration.Instance.Limited = true;
             ProxyUtils.UpdateProxy();
         }
     }

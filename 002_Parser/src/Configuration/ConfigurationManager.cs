@@ -118,6 +118,6 @@ namespace Configuration
             Limited = true;
         }
 
-        public bool Limited { get; internal set; }
+        public bool Limited { get; private set; }
     }
 }

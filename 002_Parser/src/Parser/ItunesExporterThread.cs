@@ -36,7 +36,7 @@ namespace Parser
             {
                 File.Copy(file, Path.Combine(watchedFolder, Path.GetFileName(file)), true);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 // A copy that fails on this background thread must not end the program.
             }

@@ -147,7 +147,7 @@ namespace Parser.Parsers
 					string imageType = imageLink.Substring(imageLink.LastIndexOf('.') + 1);
 					List<VideoLink> videoLinks = new List<VideoLink>();
 					videoLinks.Add(new VideoLink(imageLink, new FormatInfo(imageType, 480, 128, false, false)));
-					return new VideoParseResult(null, videoLinks, null, GetSource(), GetTitle(parseConfig.PageContent), 0, imageLink, "", AuthenticationNeededReason.NotNeeded, parseConfig.Url, "", "");
+					return new VideoParseResult(MediaType.Photo, null, videoLinks, null, GetSource(), GetTitle(parseConfig.PageContent), 0, imageLink, "", AuthenticationNeededReason.NotNeeded, parseConfig.Url, "", "");
 				}
 			}
 

@@ -142,10 +142,6 @@ namespace Parser.Tasks
                 File.Delete(originalFile);
                 resultFile = convertedFile;
             }
-            if (m_Config.Format == "mp3" && ConfigurationManager.Instance.AttachImageToMp3 && !GlobalConfiguration.Instance.Limited
-                && !string.IsNullOrEmpty(result.Image))
-                AttachCover(resultFile, result.Image);
-
             ResultFilePath = resultFile;
             OnCompleted(1, 1);
         }
@@ -205,25 +201,6 @@ namespace Parser.Tasks
             }
             while (position < size);
             SetProgress((part + 1) * 100.0 / parts, ProgressState.Downloading);
-        }
-
-        /// <summary>
-        /// Embeds the image as the mp3's front cover; the mp3 stays as it was when that fails.
-        /// </summary>
-        private void AttachCover(string mp3File, string imageUrl)
-        {
-            string cover = mp3File + ".cover.jpg";
-            string tagged = mp3File + ".cover.mp3";
-            using (FileStream coverFile = new FileStream(cover, FileMode.Create, FileAccess.Write))
-                DownloadPart(imageUrl, coverFile, 0, 1);
-            int exitCode = m_TasksManager.Convert(string.Format(
-                "-i \"{0}\" -i \"{1}\" -map 0:a -map 1:0 -c copy -id3v2_version 3 -metadata:s:v comment=\"Cover (front)\" -y \"{2}\"",
-                mp3File, cover, tagged));
-            File.Delete(cover);
-            if (exitCode == 0)
-                File.Move(tagged, mp3File, true);
-            else
-                File.Delete(tagged);
         }
     }
 }

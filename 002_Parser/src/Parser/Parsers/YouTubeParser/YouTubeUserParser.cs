@@ -190,7 +190,7 @@ namespace Parser.Parsers.YouTubeParser
                         featuredVidelTitle = FindStringBetween(splittedById[1], "title=\"", "\"");
                         if (featuredVidelTitle != null)
                         {
-                            return new PlaylistVideo(featuredVidelTitle, "http://www.youtube.com/watch?v=" + featuredVideoId, featuredVideoLength);
+                            return new PlaylistVideo(featuredVidelTitle, "https://www.youtube.com/watch?v=" + featuredVideoId, featuredVideoLength);
                         }
                     }
                 }
