@@ -58,11 +58,13 @@ namespace GUI
         public const int HT_CAPTION = 0x2;
 
         /// <summary>
-        /// This fires on every mouse move, buttons pressed or not. Releasing capture and sending a
-        /// caption hit to the window starts the native window drag.
+        /// This fires on every mouse move; only while the left button is pressed does releasing
+        /// capture and sending a caption hit to the window start the native window drag.
         /// </summary>
         private void UserControl_MouseMove(object sender, MouseEventArgs e)
         {
+            if (e.LeftButton != MouseButtonState.Pressed)
+                return;
             ReleaseCapture();
             SendMessage(new System.Windows.Interop.WindowInteropHelper(ParentWindow).Handle,
                 WM_NCLBUTTONDOWN, HT_CAPTION, 0);
