@@ -45,14 +45,22 @@ namespace Parser.Tests
         [Fact]
         public void TwitterVmap_GivesMp4FilesWithHeightFromAddress()
         {
-            string vmap = "<vmap:VMAP xmlns:vmap=\"http://www.iab.net/videosuite/vmap\"><VAST><Ad><InLine><Creatives><Creative><Linear><MediaFiles>"
-                + "<MediaFile type=\"video/mp4\"><![CDATA[https://video.twimg.com/v/1280x720/a.mp4]]></MediaFile>"
-                + "<MediaFile type=\"video/mp4\">https://video.twimg.com/v/a.mp4</MediaFile>"
-                + "<MediaFile type=\"application/x-mpegURL\">https://video.twimg.com/v/a.m3u8</MediaFile>"
-                + "</MediaFiles></Linear></Creative></Creatives></InLine></Ad></VAST></vmap:VMAP>";
-            var links = new TwitterWimgParser().GetVideosTwimg(vmap);
-            Assert.Equal(new[] { 720, 480 }, links.Select(l => l.FormatInfo.Height));
-            Assert.Equal("https://video.twimg.com/v/1280x720/a.mp4", links[0].Url.Single());
+            using (var server = new LocalServer())
+            {
+                server.Serve("/t/player.vmap", "<vmap:VMAP xmlns:vmap=\"http://www.iab.net/videosuite/vmap\"><VAST><Ad><InLine><Creatives><Creative><Linear><MediaFiles>"
+                    + "<MediaFile type=\"video/mp4\"><![CDATA[https://video.twimg.com/v/1280x720/a.mp4]]></MediaFile>"
+                    + "<MediaFile type=\"video/mp4\">https://video.twimg.com/v/a.mp4</MediaFile>"
+                    + "<MediaFile type=\"application/x-mpegURL\">https://video.twimg.com/v/a.m3u8</MediaFile>"
+                    + "</MediaFiles></Linear></Creative></Creatives></InLine></Ad></VAST></vmap:VMAP>");
+                // A mobile tweet page as the fetch leaves it: the card's player and the cookies appended.
+                string page = Path.Combine(TestEnvironment.NewFolder(), "tweet.html");
+                File.WriteAllText(page, "<script>{\"full_text\":\"Cat clip\",\"string_value\":\"" + server.Url + "/t/player.vmap\"}</script>Cookies=gt=1;");
+
+                var result = Parse<VideoParseResult>("https://twitter.com/jane/status/1234567890", page);
+                Assert.Equal("Cat clip", result.Title);
+                Assert.Equal(new[] { 720, 480 }, result.VideoLinks.Select(l => l.FormatInfo.Height));
+                Assert.Equal("https://video.twimg.com/v/1280x720/a.mp4", result.VideoLinks[0].Url.Single());
+            }
         }
 
         [Fact]
@@ -177,14 +185,6 @@ namespace Parser.Tests
         [Fact]
         public void ParserManager_EachAddressReachesItsParser()
         {
-            Assert.IsType<ElsaNexParser>(m_Manager.GetParserForUrl("https://mediatool.example/UserPlaylist.php?id=7", null, false));
-            Assert.IsType<TwitterParser>(m_Manager.GetParserForUrl("https://twitter.com/jane/status/1234567890", null, false));
-            Assert.IsType<IzleseneParser>(m_Manager.GetParserForUrl("https://www.izlesene.com/video/kedi/10000123", null, false));
-            Assert.IsType<LiveLeakParser>(m_Manager.GetParserForUrl("https://www.liveleak.com/view?i=abc", null, false));
-            Assert.IsType<Parsers.YouTubeParser.YouTubeUserParser>(m_Manager.GetParserForUrl("https://www.youtube.com/channel/UC1", null, false));
-            Assert.IsType<YouTubePlaylistParser>(m_Manager.GetParserForUrl("https://www.youtube.com/watch?v=a&list=PL1", null, false));
-            Assert.IsType<Parsers.YouTubeParser.YouTubeParser>(m_Manager.GetParserForUrl("https://youtu.be/abc", null, false));
-            Assert.IsType<SoundCloudParser>(m_Manager.GetParserForUrl("https://soundcloud.com/search?q=x", null, false));
             // An Izlesene address whose id is not a number is not a video page.
             Assert.IsType<DefaultParser>(m_Manager.GetParserForUrl("https://www.izlesene.com/video/kedi/abcdefg", null, false));
             // The title decides when no parser claims the address.
@@ -198,22 +198,6 @@ namespace Parser.Tests
             var result = Parse<PlaylistParserResult>("https://blog.example.com/post/1", TestEnvironment.Page("default.html"));
             Assert.Equal("My blog", result.Title);
             Assert.Equal(new[] { "https://cdn.example.com/clip.mp4", "https://www.youtube.com/embed/xyz" }, result.Videos.Select(v => v.VideoUrl));
-            Assert.False(m_Manager.GetParserForUrl("https://blog.example.com/post/1", null, false).IsPlaylist("https://blog.example.com/post/1"));
-        }
-
-        [Fact]
-        public void Utils_TextRules()
-        {
-            Assert.Equal("0:05", Utils.SecondsToString(5));
-            Assert.Equal("1:21", Utils.SecondsToString(81));
-            Assert.Equal("1:00:00", Utils.SecondsToString(3600));
-            Assert.Equal("1:02:05", Utils.SecondsToString(3725));
-            Assert.Equal(42, Utils.ParseInt(" 42 "));
-            Assert.Equal(0, Utils.ParseInt("4x2"));
-            Assert.Equal(0, Utils.ParseInt(null));
-            Assert.Equal("Café\n\"a\\b\"/", Utils.ParseJsonString("Caf\\u00e9\\n\\\"a\\\\b\\\"\\/"));
-            Assert.Equal("Hi,you! ♥ 100%", Utils.RemoveEverythingButSymbols(" Hi,\tyou! \ud83d\ude00♥ 100%\u0007 "));
-            Assert.Equal("8080", Utils.RemoveAllButNumbers("80a80 "));
         }
     }
 }

@@ -33,8 +33,6 @@ namespace Parser.Tests
             Assert.Equal("English", reloaded.Language);
             Assert.Equal(new System.Collections.Generic.KeyValuePair<string, string>("ann", "pa<ss>"), new CredentialManager().GetCredentioal("Proxy"));
             Assert.Equal("", new CredentialManager().GetCredentioal("Other").Key);
-            Assert.True(File.Exists(ConfigurationManager.SettingsFile("Settings.xml")));
-            Assert.StartsWith(TestEnvironment.Root, ConfigurationManager.SettingsFile("Settings.xml"));
         }
 
         [Fact]

@@ -151,6 +151,40 @@ namespace Parser.Tests
         }
 
         [Fact]
+        public void Retry_CompletesAFailedTaskOnceItsMediaIsServed()
+        {
+            TaskWatch watch = TaskWatch.Add(m_Manager, VideoPage("r1", "Later", "/media/late.360p.mp4"), new TaskConfig("mp4", m_Dir)).Wait();
+            Assert.Equal(TaskErrors.General, watch.Failed.Error);
+
+            m_Server.Serve("/media/late.360p.mp4", new byte[] { 4 });
+            watch.Ended.Reset();
+            m_Manager.Retry(watch.Task);
+            Assert.NotNull(watch.Wait().Completed);
+            Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(watch.Task.ResultFilePath));
+        }
+
+        [Fact]
+        public void ConvertQueueSize_SecondConversionWaitsForTheFirst()
+        {
+            m_Server.Serve("/media/c.360p.webm", TestEnvironment.Media("webm", "-f lavfi -i testsrc=d=1:s=64x64:r=10 -c:v libvpx"));
+            ConfigurationManager.Instance.ConvertQueueSize = 1;
+            // The first conversion writes into a pipe that nobody reads yet, so it keeps the one slot.
+            string pipe = Path.Combine(m_Dir, "First.mkv");
+            Process.Start("mkfifo", "\"" + pipe + "\"").WaitForExit();
+
+            TaskWatch first = TaskWatch.Add(m_Manager, VideoPage("c1", "First", "/media/c.360p.webm"), new TaskConfig("mkv", m_Dir));
+            Assert.True(SpinWait.SpinUntil(() => first.Task.State == ProgressState.Converting, TimeSpan.FromSeconds(30)));
+            TaskWatch second = TaskWatch.Add(m_Manager, VideoPage("c2", "Second", "/media/c.360p.webm"), new TaskConfig("mkv", m_Dir));
+            bool secondEndedFirst = second.Ended.Wait(TimeSpan.FromSeconds(3));
+            using (FileStream reader = File.OpenRead(pipe))
+                reader.CopyTo(Stream.Null);
+
+            Assert.False(secondEndedFirst);
+            Assert.NotNull(first.Wait().Completed);
+            Assert.NotNull(second.Wait().Completed);
+        }
+
+        [Fact]
         public void Queue_WaitsForAFreeSlotAndRefreshStartsIt()
         {
             var gate = new ManualResetEventSlim();

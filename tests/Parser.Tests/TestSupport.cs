@@ -178,6 +178,7 @@ namespace Parser.Tests
         public Task Task;
         public CompleteEventArgs Completed;
         public TaskErrorEventArgs Failed;
+        public Thread Worker;
         public readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
 
         public static TaskWatch Add(TasksManager manager, string url, TaskConfig config)
@@ -186,8 +187,8 @@ namespace Parser.Tests
             EventHandler added = (sender, e) =>
             {
                 watch.Task = (Task)sender;
-                watch.Task.Completed += (s, args) => { watch.Completed = args; watch.Ended.Set(); };
-                watch.Task.Failed += (s, args) => { watch.Failed = args; watch.Ended.Set(); };
+                watch.Task.Completed += (s, args) => { watch.Completed = args; watch.Worker = Thread.CurrentThread; watch.Ended.Set(); };
+                watch.Task.Failed += (s, args) => { watch.Failed = args; watch.Worker = Thread.CurrentThread; watch.Ended.Set(); };
             };
             manager.TaskAdded += added;
             manager.AddTask(url, config);
@@ -198,6 +199,9 @@ namespace Parser.Tests
         public TaskWatch Wait()
         {
             Assert.True(Ended.Wait(TimeSpan.FromSeconds(60)), "the task did not end");
+            // The worker saves Tasks.xml after the task's events; once it has ended, it can't
+            // overwrite the file a later test reads.
+            Worker.Join();
             return this;
         }
     }
