@@ -236,21 +236,15 @@ namespace Parser.Tests
             var data = new byte[1024 * 1024];
             new Random(1).NextBytes(data);
             m_Server.Serve("/media/big.360p.mp4", data);
-            Func<string, double> timed = id =>
-            {
-                var clock = Stopwatch.StartNew();
-                TaskWatch watch = TaskWatch.Add(m_Manager, VideoPage(id, id, "/media/big.360p.mp4"), new TaskConfig("mp4", m_Dir)).Wait();
-                Assert.NotNull(watch.Completed);
-                return clock.Elapsed.TotalMilliseconds;
-            };
-            timed("warm");
-            double unlimited = timed("unlimited");
-
             ConfigurationManager.Instance.SpeedLimit = SpeedLimit.Slow;
-            double slow = timed("slow");
+            var clock = Stopwatch.StartNew();
+            TaskWatch watch = TaskWatch.Add(m_Manager, VideoPage("slow", "slow", "/media/big.360p.mp4"), new TaskConfig("mp4", m_Dir)).Wait();
+            double slow = clock.Elapsed.TotalMilliseconds;
 
-            // 1 MiB at 256 KiB a second takes seconds; unlimited on loopback takes a blink.
-            Assert.True(slow > unlimited * 8, "unlimited " + unlimited + " ms, slow " + slow + " ms");
+            Assert.NotNull(watch.Completed);
+            // 1 MiB at 256 KiB a second (one second's burst let through first) takes about three
+            // seconds however fast the machine is; on loopback without the limit it takes a blink.
+            Assert.True(slow > 2500, "slow " + slow + " ms");
         }
 
         [Fact]
