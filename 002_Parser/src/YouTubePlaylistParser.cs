@@ -56,6 +56,14 @@ class YouTubePlaylistParser : ParserBase
     protected override void AddSourceSpecificHeaders(HttpWebRequest req)
     {
         base.AddSourceSpecificHeaders(req);
+        AddYouTubeHeaders(req);
+    }
+
+    /// <summary>
+    /// The headers every YouTube page request carries; the watch page parser sends them too.
+    /// </summary>
+    internal static void AddYouTubeHeaders(HttpWebRequest req)
+    {
         req.AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip;
 
         req.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";

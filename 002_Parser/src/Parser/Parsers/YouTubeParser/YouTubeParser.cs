@@ -123,13 +123,7 @@ namespace Parser.Parsers.YouTubeParser
         protected override void AddSourceSpecificHeaders(HttpWebRequest req)
         {
             base.AddSourceSpecificHeaders(req);
-            req.AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip;
-            req.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
-            req.UserAgent = AuthenticatorBase.GetDefaultUserAgent();
-            req.Headers.Set("Accept-Language", "en-US,en;q=0.8");
-            if (req.CookieContainer == null)
-                req.Headers.Add("Cookie", "PREF=hl=en;" + extraCookies);
-            req.KeepAlive = true;
+            YouTubePlaylistParser.AddYouTubeHeaders(req);
         }
 
         public override bool IsTitleSupported(string title)
