@@ -10,12 +10,11 @@ namespace GUI
 {
     /// <summary>
     /// Interaction logic for MP3CutterWindow.xaml: cuts a span of a finished file into
-    /// "title (cut).format" in the same folder.
+    /// "name (cut).format" in the same folder.
     /// </summary>
     public partial class MP3CutterWindow : Window
     {
         private string filePath;
-        private string title;
         private string format;
         private string dir;
 
@@ -23,7 +22,6 @@ namespace GUI
         {
             InitializeComponent();
             this.filePath = filePath;
-            this.title = title;
             this.format = format;
             this.dir = dir;
             titleText.Text = title;
@@ -40,8 +38,8 @@ namespace GUI
         private void CutButton_Click(object sender, RoutedEventArgs e)
         {
             CoreManager.Instance.AddEditorAction("Cut");
-            string name = string.Concat(title.Split(Path.GetInvalidFileNameChars()));
-            string cutFile = Path.Combine(dir, name + " (cut)." + format);
+            // The downloaded file's name is the title as a file name can hold it.
+            string cutFile = Path.Combine(dir, Path.GetFileNameWithoutExtension(filePath) + " (cut)." + format);
             string arguments = string.Format("-ss {0} -to {1} -i \"{2}\" -c copy -y \"{3}\"",
                 Parser.Utils.ParseInt(startTextBox.Text), Parser.Utils.ParseInt(endTextBox.Text), filePath, cutFile);
             cutButton.IsEnabled = false;
