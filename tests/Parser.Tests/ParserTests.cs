@@ -89,6 +89,7 @@ namespace Parser.Tests
         [Fact]
         public void YouTubeChannel_VideosPageFromPageJson()
         {
+            // The page's grid holds a playlist between the two videos; it is not listed.
             var result = Parse<PlaylistParserResult>("https://www.youtube.com/user/catlover/videos", TestEnvironment.Page("youtube_channel.html"));
             Assert.Equal("Cat Lover", result.Title);
             Assert.Equal("Cat Lover", result.Artist);

@@ -48,14 +48,13 @@ namespace Parser.Parsers
                 return true;
             }
 
-            // A video URL only counts when its last segment has at least five characters and the
-            // first five (after removing '#' and '_') parse to a non-zero number.
+            // A video URL only counts when its last segment, with '#' and '_' removed, has at least
+            // five characters and the first five parse to a non-zero number.
             if (Url.Contains("izlesene.com/video/"))
             {
-                var id = Url.Substring(Url.LastIndexOf('/') + 1);
+                var id = Url.Substring(Url.LastIndexOf('/') + 1).Replace("#", "").Replace("_", "");
                 if (id.Length >= 5)
                 {
-                    id = id.Replace("#", "").Replace("_", "");
                     // A non-numeric prefix is expected to parse to 0 here and so rejects the URL.
                     return Utils.ParseInt(id.Substring(0, 5)) != 0;
                 }

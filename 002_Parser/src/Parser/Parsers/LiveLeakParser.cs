@@ -86,9 +86,9 @@ namespace Parser.Parsers
         private string FindTitle(string pageContent)
         {
             string rawTitle = FindStringBetween(pageContent, "<title>", "</title>");
-            // Keeps the text after the first " - "; when there is none, IndexOf gives -1 and the
-            // whole title is kept.
-            return HttpUtility.HtmlDecode(rawTitle.Substring(rawTitle.IndexOf(" - ") + 3));
+            // Keeps the text after the first " - "; when there is none, the whole title is kept.
+            int separator = rawTitle.IndexOf(" - ");
+            return HttpUtility.HtmlDecode(separator == -1 ? rawTitle : rawTitle.Substring(separator + 3));
         }
 
         private List<VideoLink> FindLinks(string pageContent)
@@ -97,7 +97,7 @@ namespace Parser.Parsers
 
             // Player "file:" entries are preferred; HTML source tags with http mp4 addresses are
             // searched only if none are found.
-            var matches = Regex.Matches(pageContent, "file: \"(?<link>.+)\"");
+            var matches = Regex.Matches(pageContent, "file: \"(?<link>[^\"]+)\"");
             if (matches.Count == 0)
             {
                 matches = Regex.Matches(pageContent, "<source[^>]* src=\"(?<link>http[^\"]*\\.mp4[^\"]*)\"[^>]*>");

@@ -330,7 +330,10 @@ namespace Parser.Parsers
 				{
 					string videoLink = m.Groups["link"].Value.Replace("\\/", "/");
 					if (!found.Contains(videoLink))
+					{
+						found.Add(videoLink);
 						videoLinks.Add(new VideoLink(videoLink, new FormatInfo("mp4", 480, 128, false, false)));
+					}
 				}
 			}
 			if (videoLinks.Count == 0)
@@ -434,7 +437,7 @@ namespace Parser.Parsers
 					{
 						string url = m.Groups["url"].Value.Replace("\\/", "/");
 						if (url.Contains(".m3u8"))
-							videoLinks = twitterWimgParser.TwitterM3U8ToVideoLinks(url);
+							videoLinks.AddRange(twitterWimgParser.TwitterM3U8ToVideoLinks(url));
 						else
 						{
 							string type = FindStringBetween(pageContent.Substring(m.Index), "\"content_type\":\"video\\/", "\"");

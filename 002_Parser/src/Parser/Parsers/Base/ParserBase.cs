@@ -95,6 +95,8 @@ namespace Parser.Parsers.Base
                 throw e;
             }
 
+            // Disposed on every way out, also when reading the body fails.
+            using HttpWebResponse response = resp;
             Stream s = resp.GetResponseStream();
             Encoding encode = GetEncoding();
             var reader = new StreamReader(s, encode);
@@ -204,7 +206,7 @@ namespace Parser.Parsers.Base
             {
 
 
-                if (exportLogs)    
+                if (exportLogs && debugFilePath != null)    
                    HandleDebugMessage(e);
 
                 // Every failure, network or parsing, becomes the source's empty result rather than

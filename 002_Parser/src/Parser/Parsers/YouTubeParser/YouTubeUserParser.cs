@@ -224,7 +224,7 @@ namespace Parser.Parsers.YouTubeParser
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             if (Online)
             {
-                webRequest.Timeout = 5;
+                webRequest.Timeout = GetOnlineDefaultTimeout();
             }
             if (m_Authenticator != null)
             {
@@ -327,6 +327,11 @@ namespace Parser.Parsers.YouTubeParser
                 {
                     foreach (JObject o in html)
                     {
+                        // Playlists, channels and other entries beside the videos are skipped.
+                        if (o["gridVideoRenderer"] == null)
+                        {
+                            continue;
+                        }
                         string length = "";
                         try
                         {
