@@ -63,11 +63,11 @@ namespace GUI
                 //if there is no progress we didnt even start downloding, else its probably conversion error
                 if (TaskPercentage == 0)
                 {
-                    failedLabel.Content = FindResource("Download_Failed").ToString();
+                    failedLabel.Content = FindResource("Failed_to_retrieve_data").ToString();
                 }
                 else
                 {
-                    failedLabel.Content = FindResource("Failed_to_retrieve_data").ToString();
+                    failedLabel.Content = FindResource("Download_Failed").ToString();
                 }
             }
             else if (e.Error == TaskErrors.LoginRequired)

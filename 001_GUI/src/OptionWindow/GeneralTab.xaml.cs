@@ -68,9 +68,9 @@ namespace GUI.OptionWindow
 		/// </summary>
 		private int getConvertQueueSize()
 		{
-			if((bool)limitConvertQueueCheckBox.IsChecked && convertQueueTextBox.Text != "" && int.Parse(convertQueueTextBox.Text) > 0)
+			if((bool)limitConvertQueueCheckBox.IsChecked && convertQueueTextBox.Text != "" && Parser.Utils.ParseInt(convertQueueTextBox.Text) > 0)
 			{
-				return int.Parse(convertQueueTextBox.Text);
+				return Parser.Utils.ParseInt(convertQueueTextBox.Text);
 			}
 			else
 			{
@@ -84,9 +84,9 @@ namespace GUI.OptionWindow
 		/// </summary>
 		private int getQueueSize()
 		{
-			if((bool)limitQueueCheckBox.IsChecked && queueTextBox.Text != "" && int.Parse(queueTextBox.Text) > 0)
+			if((bool)limitQueueCheckBox.IsChecked && queueTextBox.Text != "" && Parser.Utils.ParseInt(queueTextBox.Text) > 0)
 			{
-				return int.Parse(queueTextBox.Text);
+				return Parser.Utils.ParseInt(queueTextBox.Text);
 			}
 			else
 			{
