@@ -47,15 +47,14 @@ static class DownloadThrottle
         lock (syncRoot)
         {
             long bytes = 0;
-            bool ableToSend = false;
+            bool throttled = false;
             int startItemToDeleteIndex = 0;
             // Walks newest to oldest and stops at the first entry a second old or when the sum
             // passes the limit.
             for (startItemToDeleteIndex = lstBytes.Count - 1; startItemToDeleteIndex >= 0; startItemToDeleteIndex--)
             {
               
-                // 1000 * 10000 ticks is one second, since a tick is 100 ns.
-                if ((DateTime.Now.Ticks - lstTimes[startItemToDeleteIndex].Ticks) >= 1000 * 10000)//clearing every item that is a second old
+                if ((DateTime.Now.Ticks - lstTimes[startItemToDeleteIndex].Ticks) >= TimeSpan.TicksPerSecond)//clearing every item that is a second old
                 {
                     break;
                 }
@@ -63,7 +62,7 @@ static class DownloadThrottle
                 bytes = bytes + lstBytes[startItemToDeleteIndex];
                 if (bytes > bytesToSend)
                 {
-                    ableToSend = true;
+                    throttled = true;
                     break;
                 }
             }
@@ -75,7 +74,7 @@ static class DownloadThrottle
                 lstTimes.RemoveRange(0, startItemToDeleteIndex);
             }
            
-            return ableToSend;
+            return throttled;
         }
     }
 }

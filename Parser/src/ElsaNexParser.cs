@@ -63,23 +63,22 @@ class ElsaNexParser : ParserBase
         // Records are separated by "<B@@R>" and the first record is the playlist title; fields are
         // "<D@@R>"-separated as name, URL, seconds.
         string[] content = parseConfig.PageContent.Split(new string[] { "<B@@R>" }, StringSplitOptions.RemoveEmptyEntries);
-        string headerTitle = (content[0]);
-        string[] temp;
+        string headerTitle = content[0];
+        string[] fields;
         for (int i = 1; i < content.Length; i++)
         {
 
-            temp = content[i].Split(new string[] { "<D@@R>" }, StringSplitOptions.RemoveEmptyEntries);
+            fields = content[i].Split(new string[] { "<D@@R>" }, StringSplitOptions.RemoveEmptyEntries);
             // Records with any other field count are skipped. A non-numeric seconds field throws,
             // and the whole parse becomes the empty result.
-            if (temp.Length == 3)
+            if (fields.Length == 3)
             {
-                playlistVideos.Add(new PlaylistVideo(temp[0], temp[1], Parser.Utils.SecondsToString(Int32.Parse(temp[2])), "", ""));
+                playlistVideos.Add(new PlaylistVideo(fields[0], fields[1], Parser.Utils.SecondsToString(Int32.Parse(fields[2])), "", ""));
             }
 
 
         }
 
-        var srs = new PlaylistParserResult(playlistVideos, headerTitle, GetSource(), "", AuthenticationNeededReason.None, parseConfig.Url, true, "", false);
-        return srs;
+        return new PlaylistParserResult(playlistVideos, headerTitle, GetSource(), "", AuthenticationNeededReason.None, parseConfig.Url, true, "", false);
     }
 }

@@ -72,8 +72,7 @@ class SoundCloudParser : ParserBase
         }
 
         // The query is URL-decoded for the title, e.g. "daft%20punk" becomes "daft punk".
-        var srs = new PlaylistParserResult(playlistVideos, HttpUtility.UrlDecode(FindStringBetween(parseConfig.Url, "q=", "&")).Trim(), GetSource(), "", AuthenticationNeededReason.None, parseConfig.Url, true, "", false);
-        return srs;
+        return new PlaylistParserResult(playlistVideos, HttpUtility.UrlDecode(FindStringBetween(parseConfig.Url, "q=", "&")).Trim(), GetSource(), "", AuthenticationNeededReason.None, parseConfig.Url, true, "", false);
     }
 
     protected override void AddSourceSpecificHeaders(HttpWebRequest req)

@@ -124,7 +124,7 @@ class YouTubePlaylistParser : ParserBase
         {
             string playlistTitle;
             string newImage;
-            playlistVideos = ParseChannelPageNew(parseConfig, selectedLink, out playlistTitle, out newImage);
+            playlistVideos = ParsePlaylistFromJson(parseConfig, selectedLink, out playlistTitle, out newImage);
             if (playlistTitle != null)
                 title = playlistTitle;
             if (newImage != null)
@@ -184,11 +184,10 @@ class YouTubePlaylistParser : ParserBase
             artist = FindStringBetween(parseConfig.PageContent, @"""author"":""", '"');  
         }
 
-        var srs = new PlaylistParserResult(playlistVideos, title, "Youtube", image,AuthenticationNeededReason.None, parseConfig.Url, true, artist, shouldPlay);
-        return srs;
+        return new PlaylistParserResult(playlistVideos, title, "Youtube", image,AuthenticationNeededReason.None, parseConfig.Url, true, artist, shouldPlay);
     }
 
-    private List<PlaylistVideo> ParseChannelPageNew(ParseConfig parseConfig, string selectedLink, out string playlistTitle, out string image)
+    private List<PlaylistVideo> ParsePlaylistFromJson(ParseConfig parseConfig, string selectedLink, out string playlistTitle, out string image)
     {
         playlistTitle = null;
         image = null;
@@ -256,7 +255,7 @@ class YouTubePlaylistParser : ParserBase
     {
         // Title falls back from simpleText to the first run's text, then to "Video n" with n the
         // zero-based item count.
-        id = videoInfo["videoId"].ToString().ToString();
+        id = videoInfo["videoId"].ToString();
         string title;
         if(videoInfo["title"] != null  && videoInfo["title"]["simpleText"] != null)
         {

@@ -105,11 +105,10 @@ namespace Parser.Parsers
 
             foreach (Match match in matches)
             {
-                var link = match.Groups[@"link"].Value;
+                var link = match.Groups["link"].Value;
                 // Audio quality is always reported as 128 for this site.
-                var vLink = new VideoLink(link, new FormatInfo(FindExtension(link), FindQuality(link), 128, false,
-                    false));
-                links.Add(vLink);
+                links.Add(new VideoLink(link, new FormatInfo(FindExtension(link), FindQuality(link), 128, false,
+                    false)));
             }
             return links;
         }

@@ -45,7 +45,7 @@ namespace Parser.Parsers
 			// The desktop page is tried when the mobile one gave no result carrying at least one
 			// video link. A PrivateNeeded result is kept, so a protected account is not parsed a
 			// second time.
-			if (parseConfig.Depth < 2 && Regex.Match(parseConfig.Url, @"https?://mobile\.twitter\.").Success && !IsYouTubeLink(p))
+			if (parseConfig.Depth < 2 && Regex.Match(parseConfig.Url, @"https?://mobile\.twitter\.").Success && !HasVideoLinks(p))
 			{
 				if ((p == null || p.Result != AuthenticationNeededReason.PrivateNeeded))
 				{
@@ -56,13 +56,11 @@ namespace Parser.Parsers
 			return p;
 		}
 
-		private bool IsYouTubeLink(ParseResult p)
+		private bool HasVideoLinks(ParseResult p)
 		{
-			// True whenever p is a VideoParseResult with a non-empty link list, whatever host the
-			// links point to.
-			return (p is VideoParseResult
-				&& ((VideoParseResult)p).VideoLinks != null
-				&& ((VideoParseResult)p).VideoLinks.Count > 0);
+			return (p is VideoParseResult video
+				&& video.VideoLinks != null
+				&& video.VideoLinks.Count > 0);
 		}
 
 		public override bool IsUrlSupported(string Url)
@@ -154,9 +152,9 @@ namespace Parser.Parsers
 			Match jsonMatch = Regex.Match(parseConfig.PageContent, "\"videoUrl\"\\s*:\\s*\"(?<videoUrl>[^\"]*)\"");
 			if (jsonMatch.Success)
 			{
-				VideoLink videLink = new VideoLink(jsonMatch.Groups["videoUrl"].Value.Replace("\\/", "/"), new FormatInfo("mp4", 360, 128, false, false));
+				VideoLink videoLink = new VideoLink(jsonMatch.Groups["videoUrl"].Value.Replace("\\/", "/"), new FormatInfo("mp4", 360, 128, false, false));
 				List<VideoLink> videoLinks = new List<VideoLink>();
-				videoLinks.Add(videLink);
+				videoLinks.Add(videoLink);
 				return new VideoParseResult(null, videoLinks, null, GetSource(), GetTitle(parseConfig.PageContent), 30, GetImagePartial(parseConfig.PageContent), "", AuthenticationNeededReason.NotNeeded, parseConfig.Url, "", "");
 			}
 
@@ -546,7 +544,7 @@ namespace Parser.Parsers
 			string vmapContent;
 			if (string.IsNullOrEmpty(vmapUrl))
 			{
-				vmapContent = vmapUrl = FindStringBetween(tweetText, "\"vmapUrl\":\"", "\"").Replace("\\/", "/");
+				vmapUrl = FindStringBetween(tweetText, "\"vmapUrl\":\"", "\"").Replace("\\/", "/");
 				vmapContent = RetrieveURL(vmapUrl, 0);
 				return twitterWimgParser.GetVideosTwimg(vmapContent);
 			}

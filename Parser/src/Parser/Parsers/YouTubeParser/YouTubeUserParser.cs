@@ -142,7 +142,7 @@ namespace Parser.Parsers.YouTubeParser
                 string featuredVideoConfig;
                 string featuredVideoId;
                 string featuredVideoLength;
-                string featuredVidelTitle;
+                string featuredVideoTitle;
                 MatchCollection matchCollection;
 
                 splittedPageContent = pageContent.Split(new string[] { "data-swf-config" }, StringSplitOptions.RemoveEmptyEntries);
@@ -187,10 +187,10 @@ namespace Parser.Parsers.YouTubeParser
                     string[] splittedById = pageContent.Split(new string[] { "/watch?v=" + featuredVideoId }, StringSplitOptions.RemoveEmptyEntries);
                     if (splittedById.Length > 1 && featuredVideoLength != null)
                     {
-                        featuredVidelTitle = FindStringBetween(splittedById[1], "title=\"", "\"");
-                        if (featuredVidelTitle != null)
+                        featuredVideoTitle = FindStringBetween(splittedById[1], "title=\"", "\"");
+                        if (featuredVideoTitle != null)
                         {
-                            return new PlaylistVideo(featuredVidelTitle, "https://www.youtube.com/watch?v=" + featuredVideoId, featuredVideoLength);
+                            return new PlaylistVideo(featuredVideoTitle, "https://www.youtube.com/watch?v=" + featuredVideoId, featuredVideoLength);
                         }
                     }
                 }
@@ -234,8 +234,7 @@ namespace Parser.Parsers.YouTubeParser
             // These headers accompany every JSON request, using the version taken from the page.
             webRequest.Headers.Add("X-YouTube-Client-Name: 1");
             webRequest.Headers.Add("X-YouTube-Client-Version: " + version);
-            string responseUrl;
-            string content = GetResponse(webRequest, out responseUrl);
+            string content = GetResponse(webRequest);
             if (TestMode)
             {
                 // In test mode every response is appended to lastPageContent, one per line.
@@ -288,34 +287,34 @@ namespace Parser.Parsers.YouTubeParser
 
             if (contents != null)
             {
-                JArray html = new JArray();
+                JArray items = new JArray();
                 // Only the first section that holds item contents is used.
                 foreach(var item in contents)
                 {
                     if (item["itemSectionRenderer"] != null && item["itemSectionRenderer"]["contents"] != null)
                     {
-                        html = item["itemSectionRenderer"]["contents"] as JArray;
+                        items = item["itemSectionRenderer"]["contents"] as JArray;
                         break;
                     }
                 }
 
                 // A section may wrap its videos in a shelf with a horizontal list, a shelf with a
                 // grid, or a bare grid. The first shape found wins.
-                foreach(var c in html)
+                foreach(var c in items)
                 {
                     if (c["shelfRenderer"] != null && c["shelfRenderer"]["content"] != null && c["shelfRenderer"]["content"]["horizontalListRenderer"] != null)
                     {
-                        html = c["shelfRenderer"]["content"]["horizontalListRenderer"]["items"] as JArray;
+                        items = c["shelfRenderer"]["content"]["horizontalListRenderer"]["items"] as JArray;
                         break;
                     }
                     else if (c["shelfRenderer"] != null && c["shelfRenderer"]["content"] != null && c["shelfRenderer"]["content"]["gridRenderer"] != null)
                     {
-                        html = c["shelfRenderer"]["content"]["gridRenderer"]["items"] as JArray;
+                        items = c["shelfRenderer"]["content"]["gridRenderer"]["items"] as JArray;
                         break;
                     }
                     else if (c["gridRenderer"] != null)
                     {
-                        html = c["gridRenderer"]["items"] as JArray;
+                        items = c["gridRenderer"]["items"] as JArray;
                         break;
                     }
                 }
@@ -323,9 +322,9 @@ namespace Parser.Parsers.YouTubeParser
                 // The counter runs across every page, so a fallback title such as "Video (37)"
                 // matches the video's position in the whole list, not just on its page.
                 int index = 1;
-                while (html != null)
+                while (items != null)
                 {
-                    foreach (JObject o in html)
+                    foreach (JObject o in items)
                     {
                         // Playlists, channels and other entries beside the videos are skipped.
                         if (o["gridVideoRenderer"] == null)
@@ -370,9 +369,9 @@ namespace Parser.Parsers.YouTubeParser
                     // Continuations sit beside "items" in the same renderer object, two levels up
                     // from the items array. When they are absent, this was the last page and the
                     // loop ends.
-                    if (html.Parent.Parent["continuations"] != null)
+                    if (items.Parent.Parent["continuations"] != null)
                     {
-                        JToken continuationData = html.Parent.Parent["continuations"][0]["nextContinuationData"];
+                        JToken continuationData = items.Parent.Parent["continuations"][0]["nextContinuationData"];
                         string continuationToken = HttpUtility.UrlEncode(continuationData["continuation"].ToString());
                         string clickTrackingParams = HttpUtility.UrlEncode(continuationData["clickTrackingParams"].ToString());
                         apiResult = null;
@@ -382,11 +381,11 @@ namespace Parser.Parsers.YouTubeParser
                         // Pages after the first come back as a JSON array like the first request.
                         // Element 1 holds the response, and the next items are under
                         // gridContinuation.
-                        html = (JsonConvert.DeserializeObject(jsonContent)as JArray)[1]["response"]["continuationContents"]["gridContinuation"]["items"] as JArray;
+                        items = (JsonConvert.DeserializeObject(jsonContent)as JArray)[1]["response"]["continuationContents"]["gridContinuation"]["items"] as JArray;
                     }
                     else
                     {
-                        html = null;
+                        items = null;
                     }
                 }
             }            
