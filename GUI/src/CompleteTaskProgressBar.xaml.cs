@@ -41,9 +41,9 @@ namespace GUI
             completeImg.Opacity = 0;
 
             completPanel.Visibility = Visibility.Visible;
-            var myDoubleAnimation = new DoubleAnimation(0,1,TimeSpan.FromSeconds(1));
-            completeLabel.BeginAnimation(UIElement.OpacityProperty, myDoubleAnimation);
-            completeImg.BeginAnimation(UIElement.OpacityProperty, myDoubleAnimation);
+            var fadeIn = new DoubleAnimation(0,1,TimeSpan.FromSeconds(1));
+            completeLabel.BeginAnimation(UIElement.OpacityProperty, fadeIn);
+            completeImg.BeginAnimation(UIElement.OpacityProperty, fadeIn);
 
             // The count text is shown only for a partial result. When all items are done, or for a
             // single task, the label keeps "Complete".

@@ -26,16 +26,14 @@ namespace GUI
         {
             get
             {
-                //GenralParent gets the window element not matter between 
-                //the sons of the usercontrol
-                var GenralParent = (FrameworkElement)this;
+                var parent = (FrameworkElement)this;
 
-                while (!(GenralParent is System.Windows.Window))
+                while (!(parent is System.Windows.Window))
                 {
-                    GenralParent = (FrameworkElement)GenralParent.Parent;
+                    parent = (FrameworkElement)parent.Parent;
                 }
 
-                return (System.Windows.Window)GenralParent;
+                return (System.Windows.Window)parent;
             }
         }
 

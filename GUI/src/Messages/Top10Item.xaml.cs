@@ -56,7 +56,7 @@ namespace GUI.Messages {
             }
         }
 
-        private void Delete_Click(object A_0, RoutedEventArgs A_1) {
+        private void Delete_Click(object sender, RoutedEventArgs e) {
             // Deleting only clears the entry's selection, and clicking an empty row does nothing.
             if (historyItem != null) {
                 historyItem.IsSelected = false;

@@ -38,14 +38,14 @@ namespace GUI.OptionWindow
 
             // The credential is stored under the key "Proxy"; a non-empty user name means
             // authentication was in use.
-            KeyValuePair<string, string> credentioal = AuthenticationManager.CredentialManager.Instance.GetCredentioal("Proxy");
+            KeyValuePair<string, string> credential = AuthenticationManager.CredentialManager.Instance.GetCredentioal("Proxy");
 
-            if (credentioal.Key != "")
+            if (credential.Key != "")
             {
                 proxyAuthCheckBox.IsChecked = true;
 
-                proxyUserNameTextBox.Text = credentioal.Key;
-                proxyPasswordTextBox.Password = credentioal.Value;
+                proxyUserNameTextBox.Text = credential.Key;
+                proxyPasswordTextBox.Password = credential.Value;
             }
         }
 

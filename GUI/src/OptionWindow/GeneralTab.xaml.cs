@@ -141,8 +141,8 @@ namespace GUI.OptionWindow
 		{
 			// Computed before the new sizes are stored, since the comparison needs the old values;
 			// only a raised limit triggers a refresh.
-			bool firstQueueChanged = getQueueSize() > ConfigurationManager.Instance.QueueSize;
-			bool secondQueueChanged = getConvertQueueSize() > ConfigurationManager.Instance.ConvertQueueSize;
+			bool queueSizeRaised = getQueueSize() > ConfigurationManager.Instance.QueueSize;
+			bool convertQueueSizeRaised = getConvertQueueSize() > ConfigurationManager.Instance.ConvertQueueSize;
 			
 			ConfigurationManager.Instance.DownloadStartedBalloon = (bool)showBalloonWhenDownloadStartedCheckBox.IsChecked;
                 ConfigurationManager.Instance.DownloadFinishedBalloon = (bool)showBalloonWhenDownloadFinishedCheckBox.IsChecked;
@@ -164,7 +164,7 @@ namespace GUI.OptionWindow
                 ConfigurationManager.Instance.Save();
                 // tm is set only through SetTasksManager, which must have been called before a
                 // raised limit is saved.
-                if (firstQueueChanged || secondQueueChanged)
+                if (queueSizeRaised || convertQueueSizeRaised)
                     tm.RefreshQueueSize();
 		}
 		
