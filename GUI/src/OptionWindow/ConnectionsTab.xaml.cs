@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -156,9 +157,9 @@ namespace GUI.OptionWindow
             proxyPortTextBox.Text = Parser.Utils.RemoveAllButNumbers(proxyPortTextBox.Text);
             // Five digits can still exceed the port range, so "70000" is clamped to "65535";
             // MaxLength of 5 keeps int.Parse from overflowing.
-            if (proxyPortTextBox.Text != "" && int.Parse(proxyPortTextBox.Text) > 65535)
+            if (proxyPortTextBox.Text != "" && int.Parse(proxyPortTextBox.Text) > IPEndPoint.MaxPort)
             {
-                proxyPortTextBox.Text = "65535";
+                proxyPortTextBox.Text = IPEndPoint.MaxPort.ToString();
             }
         }
 
